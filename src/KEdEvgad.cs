@@ -604,12 +604,17 @@ namespace KEdEvgadBD
         #region MANEJO DE SERVICIOS INTERNOS
         /// <summary>
         /// The arguments are stored first so InicializaServer can rebuild the same channel later.
-        /// The channel comes from the discovery wrapper, and com is replaced on every call.
+        /// The channel comes from the discovery wrapper, and com is replaced on every call; the
+        /// previous channel is aborted first so its connection is released.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             KactusDiscovery.ServiceWrapper<KEdEvgadBD.ServiceReference.IKEdEvgadWCF> discovery = new KactusDiscovery.ServiceWrapper<IKEdEvgadWCF>(valueA, valueB);
             com = discovery.Channel;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using AppServer;
 using KEdEvgadBD;
@@ -59,6 +60,12 @@ namespace KEdEvgadBD.Tests
             servidor.Start(puerto);
         }
 
+        /// <summary>Client connections to the server that this process still holds open.</summary>
+        int Abiertas()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == puerto && (c.State == TcpState.Established || c.State == TcpState.CloseWait));
+        }
+
         object Aplicar(string proveedor, params object[][] filas)
         {
             int errores;
@@ -89,6 +96,9 @@ namespace KEdEvgadBD.Tests
         [Fact]
         public void SinServidor_LoginDaElErrorDeConexionYLaFechaElTipoYLaInactividad()
         {
+            k.Set_Appserver("127.0.0.1:" + puerto, "KEdEvgadWCF");
+            Assert.Equal(0, Abiertas());
+
             servidor.Stop();
             KEdEvgad otro = Nuevo();
 
