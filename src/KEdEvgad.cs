@@ -514,10 +514,7 @@ namespace KEdEvgadBD
                 // The input must be an object[]; a DBNull or scalar ends up in the general catch
                 // clause.
                 Object[] p_dataIN = (Object[])pDataIN;
-                int resultado;
-                resultado = com.GenerarRMT(p_dataIN);
-
-                return resultado;
+                return com.GenerarRMT(p_dataIN);
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -615,8 +612,7 @@ namespace KEdEvgadBD
             {
                 ((IClientChannel)com).Abort();
             }
-            KactusDiscovery.ServiceWrapper<KEdEvgadBD.ServiceReference.IKEdEvgadWCF> discovery = new KactusDiscovery.ServiceWrapper<IKEdEvgadWCF>(valueA, valueB);
-            com = discovery.Channel;
+            com = new KactusDiscovery.ServiceWrapper<IKEdEvgadWCF>(valueA, valueB).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -637,7 +633,7 @@ namespace KEdEvgadBD
                 }
                 else
                 {
-                    ((ICommunicationObject)(IClientChannel)com).Close();
+                    ((IClientChannel)com).Close();
                 }
             }
         }
